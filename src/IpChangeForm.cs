@@ -145,16 +145,18 @@ namespace TalvaFen.Forms
             try
             {
                 // WMI로 프린터 정보 조회
-                ManagementObjectSearcher searcher = new ManagementObjectSearcher(
-                    "SELECT Name, PortName FROM Win32_Printer");
-
-                foreach (ManagementObject obj in searcher.Get())
+                using (ManagementObjectSearcher searcher = new ManagementObjectSearcher(
+                    "SELECT Name, PortName FROM Win32_Printer"))
+                using (ManagementObjectCollection results = searcher.Get())
                 {
-                    string name = obj["Name"]?.ToString() ?? "";
-                    string port = obj["PortName"]?.ToString() ?? "";
+                    foreach (ManagementObject obj in results)
+                    {
+                        string name = obj["Name"]?.ToString() ?? "";
+                        string port = obj["PortName"]?.ToString() ?? "";
 
-                    names.Add(name);
-                    ports.Add(port);
+                        names.Add(name);
+                        ports.Add(port);
+                    }
                 }
             }
             catch (Exception ex)
@@ -223,14 +225,16 @@ namespace TalvaFen.Forms
         {
             try
             {
-                ManagementObjectSearcher searcher = new ManagementObjectSearcher(
+                using (ManagementObjectSearcher searcher = new ManagementObjectSearcher(
                     "SELECT HostAddress FROM Win32_TCPIPPrinterPort WHERE Name='" +
-                    portName.Replace("'", "''") + "'");
-
-                foreach (ManagementObject obj in searcher.Get())
+                    portName.Replace("'", "''") + "'"))
+                using (ManagementObjectCollection results = searcher.Get())
                 {
-                    string addr = obj["HostAddress"]?.ToString();
-                    if (!string.IsNullOrEmpty(addr)) return addr;
+                    foreach (ManagementObject obj in results)
+                    {
+                        string addr = obj["HostAddress"]?.ToString();
+                        if (!string.IsNullOrEmpty(addr)) return addr;
+                    }
                 }
             }
             catch { }
@@ -438,12 +442,14 @@ namespace TalvaFen.Forms
         {
             try
             {
-                ManagementObjectSearcher searcher = new ManagementObjectSearcher(
-                    "SELECT Name FROM Win32_TCPIPPrinterPort WHERE Name='" + portName.Replace("'", "''") + "'");
-
-                foreach (ManagementObject obj in searcher.Get())
+                using (ManagementObjectSearcher searcher = new ManagementObjectSearcher(
+                    "SELECT Name FROM Win32_TCPIPPrinterPort WHERE Name='" + portName.Replace("'", "''") + "'"))
+                using (ManagementObjectCollection results = searcher.Get())
                 {
-                    return true;
+                    foreach (ManagementObject obj in results)
+                    {
+                        return true;
+                    }
                 }
             }
             catch { }
@@ -454,18 +460,20 @@ namespace TalvaFen.Forms
         private void CreateTcpIpPort(string portName, string ipAddress)
         {
             // 기존 포트 확인
-            ManagementObjectSearcher searcher = new ManagementObjectSearcher(
-                "SELECT Name FROM Win32_TCPIPPrinterPort WHERE Name='" + portName.Replace("'", "''") + "'");
-
-            // The first match is updated in place and the method returns. A new instance is
-            // created only when no port has this name.
-            foreach (ManagementObject obj in searcher.Get())
+            using (ManagementObjectSearcher searcher = new ManagementObjectSearcher(
+                "SELECT Name FROM Win32_TCPIPPrinterPort WHERE Name='" + portName.Replace("'", "''") + "'"))
+            using (ManagementObjectCollection results = searcher.Get())
             {
-                // 이미 존재하면 업데이트
-                Log("  (기존 포트 발견, 업데이트)");
-                obj["HostAddress"] = ipAddress;
-                obj.Put();
-                return;
+                // The first match is updated in place and the method returns. A new instance is
+                // created only when no port has this name.
+                foreach (ManagementObject obj in results)
+                {
+                    // 이미 존재하면 업데이트
+                    Log("  (기존 포트 발견, 업데이트)");
+                    obj["HostAddress"] = ipAddress;
+                    obj.Put();
+                    return;
+                }
             }
 
             // 없으면 새로 생성

@@ -180,8 +180,9 @@ namespace TalvaFen.Forms
                 Dictionary<string, string> portIpMap = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
                 using (ManagementObjectSearcher searcher = new ManagementObjectSearcher(
                     "SELECT Name, HostAddress FROM Win32_TCPIPPrinterPort"))
+                using (ManagementObjectCollection results = searcher.Get())
                 {
-                    foreach (ManagementObject mo in searcher.Get())
+                    foreach (ManagementObject mo in results)
                     {
                         string portName = mo["Name"]?.ToString() ?? "";
                         string hostAddress = mo["HostAddress"]?.ToString() ?? "";
@@ -195,8 +196,9 @@ namespace TalvaFen.Forms
                 // Step 2: Win32_Printer에서 TCP/IP 포트 사용 프린터만 표시
                 using (ManagementObjectSearcher searcher = new ManagementObjectSearcher(
                     "SELECT Name, PortName FROM Win32_Printer"))
+                using (ManagementObjectCollection results = searcher.Get())
                 {
-                    foreach (ManagementObject mo in searcher.Get())
+                    foreach (ManagementObject mo in results)
                     {
                         string name = mo["Name"]?.ToString() ?? "";
                         string portName = mo["PortName"]?.ToString() ?? "";
@@ -339,6 +341,9 @@ namespace TalvaFen.Forms
             btnStart.Enabled = false;
             btnStart.Text = "진단 중...";
             pnlResults.Visible = true;
+            // Removed labels keep their window handles until they are disposed.
+            for (int i = pnlResults.Controls.Count - 1; i >= 0; i--)
+                pnlResults.Controls[i].Dispose();
             pnlResults.Controls.Clear();
             diagLog.Clear();
             diagLog.AppendLine("네트워크 진단 결과 — " + ip);

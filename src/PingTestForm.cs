@@ -161,12 +161,13 @@ namespace TalvaFen.Forms {
                                 SetStatus("✘ 응답 없음 — IP 사용 가능", AppColors.Muted);
                             }
                         }
-                    } catch {
-                        // Any exception from the ping counts as no reply, unless it came from a
-                        // stop.
+                    } catch (Exception ex) {
+                        // An exception means no ping was sent, for example to an address that does
+                        // not resolve, so it is shown as a failure and not as a free address,
+                        // unless it came from a stop.
                         if (!token.IsCancellationRequested) {
-                            AppendLog($"[{time}]  ✘  응답 없음", AppColors.LogError);
-                            SetStatus("✘ 응답 없음 — IP 사용 가능", AppColors.Muted);
+                            AppendLog($"[{time}]  ✘  전송 실패  ({(ex.InnerException ?? ex).Message})", AppColors.LogError);
+                            SetStatus("✘ 전송 실패 — 주소를 확인하세요", AppColors.Danger);
                         }
                     }
                     // Cancelling the token makes Task.Delay throw, so the catch ends the loop

@@ -102,6 +102,9 @@ namespace TalvaFen.Forms
         /// </summary>
         private void LoadPrinterStatus()
         {
+            // Removed cards keep their window handles until they are disposed.
+            for (int i = flowPanel.Controls.Count - 1; i >= 0; i--)
+                flowPanel.Controls[i].Dispose();
             flowPanel.Controls.Clear();
 
             int normal = 0, offline = 0, virtualCount = 0;
@@ -112,8 +115,9 @@ namespace TalvaFen.Forms
                 Dictionary<string, string> portIpMap = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
                 using (ManagementObjectSearcher searcher = new ManagementObjectSearcher(
                     "SELECT Name, HostAddress FROM Win32_TCPIPPrinterPort"))
+                using (ManagementObjectCollection results = searcher.Get())
                 {
-                    foreach (ManagementObject mo in searcher.Get())
+                    foreach (ManagementObject mo in results)
                     {
                         string portName = mo["Name"]?.ToString() ?? "";
                         string hostAddress = mo["HostAddress"]?.ToString() ?? "";
@@ -124,8 +128,9 @@ namespace TalvaFen.Forms
 
                 using (ManagementObjectSearcher searcher = new ManagementObjectSearcher(
                     "SELECT Name, PortName, Default, WorkOffline FROM Win32_Printer"))
+                using (ManagementObjectCollection results = searcher.Get())
                 {
-                    foreach (ManagementObject mo in searcher.Get())
+                    foreach (ManagementObject mo in results)
                     {
                         string name = mo["Name"]?.ToString() ?? "";
                         string portName = mo["PortName"]?.ToString() ?? "";

@@ -54,7 +54,7 @@ namespace System.Management
         public void Dispose() { }
     }
 
-    public class ManagementObjectCollection : IEnumerable<ManagementObject>
+    public class ManagementObjectCollection : IEnumerable<ManagementObject>, IDisposable
     {
         private readonly List<ManagementObject> objects;
 
@@ -66,6 +66,8 @@ namespace System.Management
         public IEnumerator<ManagementObject> GetEnumerator() => objects.GetEnumerator();
 
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+
+        public void Dispose() { }
     }
 
     public class ManagementObject
