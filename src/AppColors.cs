@@ -4,7 +4,7 @@ namespace TalvaFen.Helpers
 {
     /// <summary>
     /// The font and colour palette shared by every dialog: a slate and blue scheme that matches the
-    /// hex colours the dialogs spell out (#1E293B, #4ADE80, #64748B, #EFF4FB).
+    /// hex colour IpChangeForm spells out (#EFF4FB).
     /// </summary>
     public static class AppColors
     {

@@ -104,14 +104,14 @@ namespace TalvaFen.Forms
             txtLog = new TextBox {
                 Location = new Point(16, y), Size = new Size(366, 100),
                 Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Vertical,
-                BackColor = ColorTranslator.FromHtml("#1E293B"),
-                ForeColor = ColorTranslator.FromHtml("#4ADE80"),
+                BackColor = AppColors.DarkLog,
+                ForeColor = AppColors.LogTextGreen,
                 Font = new Font("Courier New", 9f), BorderStyle = BorderStyle.None,
                 Visible = false
             };
 
             Button btnClose = new Button {
-                Text = "닫기", BackColor = ColorTranslator.FromHtml("#64748B"),
+                Text = "닫기", BackColor = AppColors.Muted,
                 ForeColor = Color.White, Font = new Font(AppColors.FontFamily, 10f, FontStyle.Bold),
                 FlatStyle = FlatStyle.Flat, Size = new Size(366, 34), Location = new Point(16, y),
                 Cursor = Cursors.Hand
