@@ -110,22 +110,21 @@ namespace TalvaFen.Forms
                 Visible = false
             };
 
-            Button btnClose = new Button {
+            _btnClose = new Button {
                 Text = "닫기", BackColor = AppColors.Muted,
                 ForeColor = Color.White, Font = new Font(AppColors.FontFamily, 10f, FontStyle.Bold),
                 FlatStyle = FlatStyle.Flat, Size = new Size(366, 34), Location = new Point(16, y),
                 Cursor = Cursors.Hand
             };
-            btnClose.FlatAppearance.BorderSize = 0;
-            btnClose.Click += (s2, e2) => Close();
-            _btnClose = btnClose;
+            _btnClose.FlatAppearance.BorderSize = 0;
+            _btnClose.Click += (s2, e2) => Close();
 
             this.ClientSize = new Size(400, y + 42);
             this.Controls.AddRange(new Control[] {
                 pnlHeader, lblPrinter, cmbPrinter, lblPortInfo,
                 sep1, lblCur, txtCurrentIp,
                 sep2, lblNew, txtNewIp, btnApply,
-                txtLog, btnClose
+                txtLog, _btnClose
             });
         }
 
