@@ -49,7 +49,7 @@ namespace TalvaFen.Forms
         private void InitializeComponent()
         {
             Text = "네트워크 진단";
-            ClientSize = new Size(460, 330);
+            ClientSize = new Size(460, formHeightCompact);
             FormBorderStyle = FormBorderStyle.FixedDialog;
             StartPosition = FormStartPosition.CenterParent;
             MaximizeBox = false;
